@@ -31,7 +31,7 @@ namespace ConexionBD
         private Button btnCerrar;
 
         public string Version { get; set; }
-        private string BaseFolder { get; set; }
+        internal string BaseFolder { get; set; }
         private readonly float bannerAspectRatio = 1024f / 107f;
 
         public MainForm(SqlConnection conexionActiva)

@@ -243,6 +243,7 @@ namespace ConexionBD
 
                 // Centrar el gif manualmente
                 this.Resize += (s, e) => CentrarGif();
+                this.Resize += AjustarTamanoVisor;
                 panelInferior.Height = 50;
                 btnEmpezar.Margin = new Padding(5, 10, 5, 10);
                 this.Margin = new Padding(5, 5, 5, 7);
@@ -379,6 +380,96 @@ namespace ConexionBD
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error en MostrarCarga", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Ejecuta el script de análisis sobre la conexión abierta, guarda el JSON con los datos del equipo,
+        /// lo envía al portal junto con las licencias y muestra el informe devuelto.
+        /// </summary>
+        private async Task EjecutarScriptAsync()
+        {
+            TokenFuente = new CancellationTokenSource();
+            foreColorBoton = btnEmpezar.ForeColor;
+            backColorBoton = btnEmpezar.BackColor;
+            btnEmpezar.Enabled = false;
+            btnEmpezar.ForeColor = Color.DimGray;
+            btnEmpezar.BackColor = Color.LightGray;
+            btnGuardar.Visible = false;
+            if (visorHtml != null)
+            {
+                Controls.Remove(visorHtml);
+                visorHtml.Dispose();
+                visorHtml = null;
+            }
+            txtContenido.Clear();
+            MostrarCarga(true);
+
+            try
+            {
+                MostrarPaso("Ejecutando el script de análisis...");
+                string script = await File.ReadAllTextAsync(Path.Combine(Application.StartupPath, "ScriptAnalisis.sql"));
+                var filas = new JArray();
+                ComandoActual = new SqlCommand(script, conexion);
+                using (var reader = await ComandoActual.ExecuteReaderAsync(TokenFuente.Token))
+                {
+                    do
+                    {
+                        while (await reader.ReadAsync(TokenFuente.Token))
+                        {
+                            filas.Add(new JObject
+                            {
+                                ["Categoria"] = Convert.ToString(reader["Categoria"]),
+                                ["SubCategoria"] = Convert.ToString(reader["SubCategoria"]),
+                                ["Tipo"] = Convert.ToString(reader["Tipo"]),
+                                ["Detalles"] = Convert.ToString(reader["Detalles"]),
+                                ["Valor"] = Convert.ToString(reader["Valor"])
+                            });
+                        }
+                    } while (await reader.NextResultAsync(TokenFuente.Token));
+                }
+                MostrarPaso($"Comprobaciones obtenidas: {filas.Count}");
+
+                string carpeta = ((MainForm)FindForm()).BaseFolder;
+                Directory.CreateDirectory(carpeta);
+                string rutaJson = Path.Combine(carpeta, $"ASH_{DateTime.Now:yyyyMMdd_HHmmss}.json");
+                await GuardarJsonConDatosEquipo(filas.ToString(), rutaJson);
+                JsonGenerado?.Invoke(rutaJson);
+                MostrarPaso("JSON generado: " + rutaJson);
+
+                MostrarPaso("Obteniendo licencias...");
+                string jsonLicencias = await GenerarJsonLicenciasConReporteAsync(rutaJson);
+                if (string.IsNullOrEmpty(jsonLicencias)) return;
+
+                MostrarPaso("Enviando el análisis al portal...");
+                string informe = await EnviarJsonAServidorRemotoAsync(jsonLicencias);
+                if (!string.IsNullOrEmpty(informe))
+                {
+                    visorHtml = new Microsoft.Web.WebView2.WinForms.WebView2();
+                    Controls.Add(visorHtml);
+                    AjustarTamanoVisor(this, EventArgs.Empty);
+                    await visorHtml.EnsureCoreWebView2Async();
+                    visorHtml.CoreWebView2.NavigateToString(informe);
+                    visorHtml.BringToFront();
+                    btnGuardar.Visible = true;
+                }
+
+                MostrarPaso("Análisis finalizado.");
+                ProcesoFinalizadoCorrectamente?.Invoke();
+                NotificarAtencionFinal?.Invoke();
+                DetenerFlashPantalla();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error en EjecutarScriptAsync", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                ComandoActual = null;
+                MostrarCarga(false);
+                btnEmpezar.ForeColor = foreColorBoton;
+                btnEmpezar.BackColor = backColorBoton;
+                btnEmpezar.Enabled = true;
             }
         }
 
@@ -533,8 +624,13 @@ namespace ConexionBD
                         cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TOKEN_AUTENTICACION);
                     }
 
-                    var contenido = new StringContent(jsonContenido, Encoding.UTF8, new MediaTypeHeaderValue("application/json"));
-                    var respuesta = await cliente.PostAsync("https://portal.example/webhook/guest/get_sys_health", contenido);
+                    var contenido = new StringContent(jsonContenido, Encoding.UTF8, "application/json");
+                    IConfigurationRoot configuracion = new ConfigurationBuilder()
+                        .SetBasePath(Application.StartupPath)
+                        .AddJsonFile("appsettings.json", optional: true)
+                        .Build();
+                    string urlWebhook = configuracion["ConexionBD:UrlWebhook"] ?? "https://portal.example/webhook/guest/get_sys_health";
+                    var respuesta = await cliente.PostAsync(urlWebhook, contenido);
 
                     respuesta.EnsureSuccessStatusCode();
                     return await respuesta.Content.ReadAsStringAsync();
