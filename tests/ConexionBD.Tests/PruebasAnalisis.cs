@@ -56,7 +56,7 @@ namespace ConexionBD.Tests
                 guardar.PerformClick();
                 await Entorno.Esperar(() => File.Exists(rutaHtml) && File.ReadAllText(rutaHtml) == informe);
 
-                ((Button)principal.Controls.Find("btnAbrirCarpeta", true)[0]).PerformClick();
+                Entorno.Campo<Button>(principal, "btnAbrirCarpeta").PerformClick();
                 await Entorno.Esperar(() => File.ReadAllText(Entorno.RegistroExplorer).Contains("explorer.exe /select," + rutaJson));
             }, ventana =>
             {

@@ -9,8 +9,6 @@ namespace ConexionBD.Tests
 {
     public class PruebasMenu
     {
-        private static Button Boton(Form ventana, string nombre) => (Button)ventana.Controls.Find(nombre, true)[0];
-
         [Fact]
         public void AbrirResultadosSinJsonDeEstaSesionSeleccionaElMasRecienteOAbreLaCarpeta()
         {
@@ -20,12 +18,12 @@ namespace ConexionBD.Tests
             {
                 using var principal = new MainForm(null);
                 principal.Show();
-                Boton(principal, "btnAbrirCarpeta").PerformClick();
+                Entorno.Campo<Button>(principal, "btnAbrirCarpeta").PerformClick();
                 await Entorno.Esperar(() => File.ReadAllText(Entorno.RegistroExplorer) == "explorer.exe " + Entorno.CarpetaJson + "\n");
 
                 File.WriteAllText(Path.Combine(Entorno.CarpetaJson, "ASH_20250102_000000.json"), "[]");
                 File.WriteAllText(Path.Combine(Entorno.CarpetaJson, "ASH_20240101_000000.json"), "[]");
-                Boton(principal, "btnAbrirCarpeta").PerformClick();
+                Entorno.Campo<Button>(principal, "btnAbrirCarpeta").PerformClick();
                 await Entorno.Esperar(() => File.ReadAllText(Entorno.RegistroExplorer).EndsWith(
                     "explorer.exe /select," + Path.Combine(Entorno.CarpetaJson, "ASH_20250102_000000.json") + "\n"));
             });
@@ -41,15 +39,15 @@ namespace ConexionBD.Tests
                 var principal = new MainForm(null);
                 principal.Show();
                 var contenido = Entorno.Campo<Panel>(principal, "panelContenido");
-                Boton(principal, "btnProcesarResultados").PerformClick();
+                Entorno.Campo<Button>(principal, "btnProcesarResultados").PerformClick();
                 Assert.Empty(contenido.Controls.OfType<WebView2>());
 
                 File.WriteAllText(Path.Combine(Entorno.CarpetaJson, "ASH_20250102_000000.json"), "[]");
-                Boton(principal, "btnProcesarResultados").PerformClick();
+                Entorno.Campo<Button>(principal, "btnProcesarResultados").PerformClick();
                 await Entorno.Esperar(() => contenido.Controls.OfType<WebView2>().Any(n => n.Source != null));
                 Assert.False(Entorno.Campo<PictureBox>(principal, "picLoader").Visible);
 
-                Boton(principal, "btnCerrar").PerformClick();
+                Entorno.Campo<Button>(principal, "btnCerrar").PerformClick();
                 Assert.True(principal.IsDisposed);
             }, Entorno.Anotar(avisos, DialogResult.Yes));
             Assert.Equal(new[] { "No se ha generado aún ningún archivo JSON.", "¿Desea cerrar la aplicación?" }, avisos);
