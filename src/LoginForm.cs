@@ -8,6 +8,7 @@
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
+using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -80,7 +81,7 @@ namespace ConexionBD
             base.OnPaint(e);
             int radius = 30;
 
-            GraphicsPath path = new GraphicsPath();
+            using GraphicsPath path = new GraphicsPath();
             path.AddArc(0, 0, radius, radius, 180, 90);
             path.AddArc(this.Width - radius, 0, radius, radius, 270, 90);
             path.AddArc(this.Width - radius, this.Height - radius, radius, radius, 0, 90);
@@ -177,9 +178,12 @@ namespace ConexionBD
             }
             catch (Exception ex)
             {
-                // Also reached if writing the settings file or running MainForm throws, and the
-                // same "could not connect" text is shown.
-                MessageBox.Show("No se pudo conectar a la base de datos.\n\n" + ex.Message,
+                // Also reached if writing the settings file or running MainForm throws. The
+                // connection is then open, so the text says so, and the login window shows again.
+                this.Show();
+                MessageBox.Show((conexion.State == ConnectionState.Open
+                                    ? "Se conectó a la base de datos, pero se produjo un error.\n\n"
+                                    : "No se pudo conectar a la base de datos.\n\n") + ex.Message,
                                 "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 // Nota: importante NO cerrar, para que puedas corregir datos
             }

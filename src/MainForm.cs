@@ -120,6 +120,8 @@ namespace ConexionBD
             }
             catch (Exception ex)
             {
+                // Sin este evento, la caja de error no provoca otro repintado con el mismo error
+                imgTopBanner.Paint -= ImgTopBanner_Paint;
                 MessageBox.Show(ex.Message, "Error en ImgTopBanner_Paint", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -207,6 +209,7 @@ namespace ConexionBD
                     };
                 }
 
+                foreach (var anterior in panelContenido.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().ToList()) anterior.Dispose();
                 panelContenido.Controls.Clear();
                 panelContenido.Controls.Add(controlProceso);
                 TaskbarNotifier.Clear(this);
@@ -239,6 +242,7 @@ namespace ConexionBD
                         return;
                     }
                 }
+                foreach (var anterior in panelContenido.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().ToList()) anterior.Dispose();
                 panelContenido.Controls.Clear();
                 panelContenido.Controls.Add(picLoader);
                 picLoader.Visible = true;
@@ -318,6 +322,7 @@ namespace ConexionBD
                 components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing) picLoader?.Image?.Dispose();
         }
 
         private void InitializeComponent()

@@ -96,6 +96,7 @@ namespace ConexionBD
             catch (Exception ex)
             {
                 Log("ERROR EN MAIN: " + ex);
+                MessageBox.Show(ex.Message, "Error en Main", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

@@ -673,11 +673,18 @@ namespace ConexionBD
                         visorHtml.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML")
                             .ContinueWith(async t =>
                             {
-                                // Decodificar el HTML (está entre comillas y escapado)
-                                string htmlGenerado = JsonConvert.DeserializeObject<string>(t.Result) ?? "";
+                                try
+                                {
+                                    // Decodificar el HTML (está entre comillas y escapado)
+                                    string htmlGenerado = JsonConvert.DeserializeObject<string>(t.Result) ?? "";
 
-                                // Guardar archivo
-                                await File.WriteAllTextAsync(dialogo.FileName, htmlGenerado);
+                                    // Guardar archivo
+                                    await File.WriteAllTextAsync(dialogo.FileName, htmlGenerado);
+                                }
+                                catch (Exception ex)
+                                {
+                                    MessageBox.Show(ex.GetBaseException().Message, "Error en BtnGuardar_Click", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                }
                             },
                             TaskScheduler.FromCurrentSynchronizationContext());
                     }

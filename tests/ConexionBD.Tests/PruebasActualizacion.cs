@@ -58,6 +58,17 @@ namespace ConexionBD.Tests
         }
 
         [Fact]
+        public void SinAppsettingsAvisaEnVezDeSalirSinMas()
+        {
+            string rutaConfig = Path.Combine(Application.StartupPath, "appsettings.json");
+            File.Move(rutaConfig, rutaConfig + ".bak");
+            var avisos = new List<string>();
+            try { Assert.False(Arrancar(DialogResult.OK, avisos)); }
+            finally { File.Move(rutaConfig + ".bak", rutaConfig); }
+            Assert.Contains("appsettings.json", Assert.Single(avisos));
+        }
+
+        [Fact]
         public void SinVersionNuevaAbreElInicioDeSesionSinPreguntar()
         {
             Publicar(versionActual, new Dictionary<string, byte[]>());

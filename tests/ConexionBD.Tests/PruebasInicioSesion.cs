@@ -67,5 +67,27 @@ namespace ConexionBD.Tests
                 aviso => Assert.Contains("Cannot open database \"no_existe\"", aviso));
             Assert.Equal(new[] { "servidor-previo", "bd-previa", "usuario-previo" }, File.ReadAllLines(rutaCnf));
         }
+
+        [Fact]
+        public void SiLaConfiguracionNoSePuedeGuardarNoDiceQueLaConexionFallo()
+        {
+            File.Delete(rutaCnf);
+            Directory.CreateDirectory(rutaCnf);
+            var avisos = new System.Collections.Generic.List<string>();
+            try
+            {
+                Entorno.Ejecutar(() =>
+                {
+                    var login = new LoginForm();
+                    login.Show();
+                    Conectar(login, "ahora_demo", "Analista123");
+                    Assert.True(login.Visible);
+                    login.Close();
+                    return Task.CompletedTask;
+                }, Entorno.Anotar(avisos, DialogResult.OK));
+            }
+            finally { Directory.Delete(rutaCnf); }
+            Assert.StartsWith("Se conectó a la base de datos", Assert.Single(avisos));
+        }
     }
 }

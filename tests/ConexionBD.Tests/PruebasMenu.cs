@@ -30,6 +30,26 @@ namespace ConexionBD.Tests
         }
 
         [Fact]
+        public void SinUnaImagenDelBannerAvisaUnaSolaVez()
+        {
+            string logo = Path.Combine(Application.StartupPath, "Resources", "LogoAhora.png");
+            File.Move(logo, logo + ".bak");
+            var avisos = new System.Collections.Generic.List<string>();
+            try
+            {
+                Entorno.Ejecutar(async () =>
+                {
+                    using var principal = new MainForm(null);
+                    principal.Show();
+                    await Entorno.Esperar(() => avisos.Count > 0);
+                    await Task.Delay(2000);
+                }, Entorno.Anotar(avisos, DialogResult.OK));
+            }
+            finally { File.Move(logo + ".bak", logo); }
+            Assert.Contains("LogoAhora.png", Assert.Single(avisos));
+        }
+
+        [Fact]
         public void AbrirAgenteNecesitaUnJsonYCerrarPreguntaAntes()
         {
             if (Directory.Exists(Entorno.CarpetaJson)) Directory.Delete(Entorno.CarpetaJson, true);
