@@ -566,9 +566,9 @@ namespace ConexionBD
                 try
                 {
                     string queryVersion = "SELECT Valor FROM Ceesi_configuracion WHERE Parametro = 'VERSION'";
-                    using (var cmdExiste = new SqlCommand(queryVersion, conexion))
+                    using (var cmdVersion = new SqlCommand(queryVersion, conexion))
                     {
-                        string version = (await cmdExiste.ExecuteScalarAsync())?.ToString() ?? "";
+                        string version = (await cmdVersion.ExecuteScalarAsync())?.ToString() ?? "";
                         if (!version.StartsWith("5"))
                         {
                             campoLicencia = "Licencia";
@@ -580,8 +580,8 @@ namespace ConexionBD
                 // Obtener licencias
                 var licencias = new JArray();
                 string queryLicencias = $"SELECT DISTINCT {campoLicencia} FROM Ahora_Licencias";
-                using (var cmdExiste = new SqlCommand(queryLicencias, conexion))
-                using (var reader = await cmdExiste.ExecuteReaderAsync())
+                using (var cmdLicencias = new SqlCommand(queryLicencias, conexion))
+                using (var reader = await cmdLicencias.ExecuteReaderAsync())
                 {
                     while (await reader.ReadAsync())
                     {
