@@ -238,8 +238,7 @@ namespace ConexionBD
 
                 // Cargar el gif desde recursos
                 picCargando.BackColor = Color.Transparent;
-                Image imagen = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "loading.gif"));
-                picCargando.Image = imagen;
+                picCargando.Image = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "loading.gif"));
 
                 // Centrar el gif manualmente
                 this.Resize += (s, e) => CentrarGif();
@@ -258,7 +257,6 @@ namespace ConexionBD
                 btnGuardar.ForeColor = btnEmpezar.ForeColor;
                 btnGuardar.FlatAppearance.BorderSize = btnEmpezar.FlatAppearance.BorderSize;
                 btnGuardar.FlatStyle = FlatStyle.Flat;
-                btnGuardar.Top = btnGuardar.Top;
 
                 btnOpciones.FlatAppearance.MouseOverBackColor = Color.White;
                 btnOpciones.FlatAppearance.MouseDownBackColor = Color.White;
