@@ -95,27 +95,27 @@ namespace ConexionBD
             {
                 using Image imgLogo = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "LogoAhora.png"));
 
-                // 2) Logo blanco (lado derecho)
-                using Image imgLogo2 = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "LogoAhoraBlanco.png"));
-                if (imgLogo2 != null)
+                // Logo blanco (lado derecho)
+                using Image imgLogoBlanco = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "LogoAhoraBlanco.png"));
+                if (imgLogoBlanco != null)
                 {
-                    float logoAspect = (float)imgLogo2.Width / imgLogo2.Height;
+                    float logoAspect = (float)imgLogoBlanco.Width / imgLogoBlanco.Height;
                     int logoHeight = panelSuperior.Height / 2 - panelSuperior.Height / 5;
                     int logoWidth = (int)(logoHeight * logoAspect);
                     int logoX = imgTopBanner.Width - logoWidth - panelSuperior.Width / 30;
                     int logoY = panelSuperior.Height / 3;
-                    e.Graphics.DrawImage(imgLogo2, logoX, logoY, logoWidth, logoHeight);
+                    e.Graphics.DrawImage(imgLogoBlanco, logoX, logoY, logoWidth, logoHeight);
                 }
 
                 using Image imgTitulo = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "TítuloAHS.png"));
                 if (imgTitulo != null)
                 {
                     float tituloAspect = (float)imgTitulo.Width / imgTitulo.Height;
-                    int tituloHeigth = panelSuperior.Height / 2 - panelSuperior.Height / 4;
-                    int tituloWidth = (int)(tituloHeigth * tituloAspect);
+                    int tituloHeight = panelSuperior.Height / 2 - panelSuperior.Height / 4;
+                    int tituloWidth = (int)(tituloHeight * tituloAspect);
                     int tituloX = panelSuperior.Width / 30;
                     int tituloY = panelSuperior.Height / 3;
-                    e.Graphics.DrawImage(imgTitulo, tituloX, tituloY, tituloWidth, tituloHeigth);
+                    e.Graphics.DrawImage(imgTitulo, tituloX, tituloY, tituloWidth, tituloHeight);
                 }
             }
             catch (Exception ex)
@@ -209,7 +209,7 @@ namespace ConexionBD
                     };
                 }
 
-                foreach (var anterior in panelContenido.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().ToList()) anterior.Dispose();
+                foreach (var anterior in panelContenido.Controls.OfType<WebView2>().ToList()) anterior.Dispose();
                 panelContenido.Controls.Clear();
                 panelContenido.Controls.Add(controlProceso);
                 TaskbarNotifier.Clear(this);
@@ -242,13 +242,13 @@ namespace ConexionBD
                         return;
                     }
                 }
-                foreach (var anterior in panelContenido.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().ToList()) anterior.Dispose();
+                foreach (var anterior in panelContenido.Controls.OfType<WebView2>().ToList()) anterior.Dispose();
                 panelContenido.Controls.Clear();
                 panelContenido.Controls.Add(picLoader);
                 picLoader.Visible = true;
                 picLoader.BringToFront();
 
-                var navegador = new Microsoft.Web.WebView2.WinForms.WebView2
+                var navegador = new WebView2
                 {
                     Dock = DockStyle.Fill
                 };
