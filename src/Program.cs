@@ -77,12 +77,12 @@ namespace ConexionBD
                         ?.Split('+')[0] ?? "0.0.0.0"
                 );
 
-                bool usuarioDecideActualizar = GestorActualizaciones
+                bool continuarAlLogin = GestorActualizaciones
                     .MostrarYComprobarActualizacionEnLogin(null, versionActualEnNuget)
                     .GetAwaiter()
                     .GetResult();
 
-                if (!usuarioDecideActualizar)
+                if (!continuarAlLogin)
                 {
                     Log("→ El usuario eligió actualizar. No se lanza el LoginForm.");
                     return;
