@@ -1,10 +1,10 @@
 // Stand-in for the WebView2 browser control (a renderer that needs Windows' Edge runtime).
 // It shows the current address or HTML as plain text and answers the one script ConexionBD runs.
 using System;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using Newtonsoft.Json;
 
 namespace Microsoft.Web.WebView2.Core
 {
@@ -39,14 +39,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (javaScript != "document.documentElement.outerHTML")
                 throw new NotSupportedException("La vista sustituta solo responde a document.documentElement.outerHTML.");
-            var json = new StringBuilder("\"");
-            foreach (char c in Html)
-            {
-                if (c == '"' || c == '\\') json.Append('\\').Append(c);
-                else if (c < ' ') json.AppendFormat("\\u{0:x4}", (int)c);
-                else json.Append(c);
-            }
-            return Task.FromResult(json.Append('"').ToString());
+            return Task.FromResult(JsonConvert.ToString(Html));
         }
     }
 }
