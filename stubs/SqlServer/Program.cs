@@ -320,7 +320,7 @@ class Tokens
 
     static string Text(object v) => v switch
     {
-        DateTime d => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture).TrimEnd('.'),
+        DateTime d => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture),
         byte[] b => Encoding.UTF8.GetString(b),
         _ => Convert.ToString(v, CultureInfo.InvariantCulture) ?? "",
     };
