@@ -36,19 +36,13 @@ namespace ConexionBD.Tests
         public static object Llamar(object objeto, string metodo, params object[] argumentos) =>
             objeto.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objeto, argumentos);
 
-        /// <summary>Answers a message box and returns its text; returns null for any other window.</summary>
-        public static string Responder(Form ventana, DialogResult respuesta)
-        {
-            var texto = ventana.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(ventana) as string;
-            if (texto != null) ventana.BeginInvoke((Action)(() => ventana.DialogResult = respuesta));
-            return texto;
-        }
-
-        /// <summary>Answers every message box with respuesta and keeps its text in avisos.</summary>
+        /// <summary>Answers every message box with respuesta and keeps its text in avisos; other windows are left alone.</summary>
         public static Action<Form> Anotar(System.Collections.Generic.List<string> avisos, DialogResult respuesta) => ventana =>
         {
-            string texto = Responder(ventana, respuesta);
-            if (texto != null) avisos.Add(texto);
+            var texto = ventana.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(ventana) as string;
+            if (texto == null) return;
+            ventana.BeginInvoke((Action)(() => ventana.DialogResult = respuesta));
+            avisos.Add(texto);
         };
 
         public static async Task Esperar(Func<bool> condicion, int segundos = 30)

@@ -16,6 +16,7 @@ namespace ConexionBD.Tests
     {
         private static readonly string carpetaTemp = Path.Combine(Path.GetTempPath(), "RalveRen_Update");
         private static readonly string carpetaUpdates = Path.Combine(Application.StartupPath, "Updates");
+        private static readonly string rutaConfig = Path.Combine(Application.StartupPath, "appsettings.json");
         private static readonly string versionActual = typeof(Program).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion.Split('+')[0];
 
@@ -39,7 +40,6 @@ namespace ConexionBD.Tests
                     destino.Write(fichero.Value, 0, fichero.Value.Length);
                 }
             }
-            string rutaConfig = Path.Combine(Application.StartupPath, "appsettings.json");
             var config = JObject.Parse(File.ReadAllText(rutaConfig));
             config["ConexionBD"]["RepositorioNuget"] = feed;
             File.WriteAllText(rutaConfig, config.ToString());
@@ -60,7 +60,6 @@ namespace ConexionBD.Tests
         [Fact]
         public void SinAppsettingsAvisaEnVezDeSalirSinMas()
         {
-            string rutaConfig = Path.Combine(Application.StartupPath, "appsettings.json");
             File.Move(rutaConfig, rutaConfig + ".bak");
             var avisos = new List<string>();
             try { Assert.False(Arrancar(DialogResult.OK, avisos)); }
