@@ -120,7 +120,7 @@ namespace ConexionBD
             }
             catch (Exception ex)
             {
-                // Sin este evento, la caja de error no provoca otro repintado con el mismo error
+                // Se quita el evento para que el repintado tras la caja de error no repita el mismo error
                 imgTopBanner.Paint -= ImgTopBanner_Paint;
                 MessageBox.Show(ex.Message, "Error en ImgTopBanner_Paint", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
